@@ -1,0 +1,1 @@
+await new TorroNo.SipHelperApp().RunAsync();
