@@ -182,6 +182,13 @@ internal sealed class SipEngine
                 return;
             }
 
+            // One call at a time: a call that rings, runs or is being dialled keeps its media.
+            if (_pendingIncomingCall is not null || _userAgent.IsCallActive || _userAgent.IsCalling)
+            {
+                _emit(new { type = "error", message = "A call is already in progress." });
+                return;
+            }
+
             _remoteNumber = remote;
             _displayName = remote;
 
@@ -189,6 +196,7 @@ internal sealed class SipEngine
             EmitCall("outgoingInit", remoteNumber: _remoteNumber, displayName: _displayName);
 
             var destination = $"sip:{remote}@{_server}:{_port};transport=udp";
+            var userAgent = _userAgent;
             // Started without awaiting so the mutex is released while the call is set up; hangup
             // and other commands can run during dialling.
             _ = Task.Run(async () =>
@@ -206,7 +214,15 @@ internal sealed class SipEngine
 
                     if (!success)
                     {
-                        EmitCall("failed", remoteNumber: _remoteNumber, displayName: _displayName, error: "SIP call failed.");
+                        // A refusal (ClientCallFailed) or a hangup has already closed the media
+                        // session and told the client; a reset (shutdown, a new register) has not.
+                        // A hangup or reset under way holds _mutex till then.
+                        await _mutex.WaitAsync();
+                        _mutex.Release();
+                        if (_mediaSession is not null || _userAgent != userAgent)
+                        {
+                            EmitCall("failed", remoteNumber: remote, displayName: remote, error: "SIP call failed.");
+                        }
                     }
                 }
                 catch (Exception exception)

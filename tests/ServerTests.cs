@@ -36,6 +36,8 @@ public sealed class ServerTests
         b.Next("error", "Microphone error");
         b.Next("error", "Speaker error");
         a.Next("call", "connected");
+        await a.Call("1102");
+        a.Next("error", "A call is already in progress.");
 
         await b.Engine.HangupAsync();
         b.Next("call", "ended");
@@ -78,7 +80,6 @@ public sealed class ServerTests
 
         await a.Call("1399");
         Assert.Equal("Not Found", a.Failure("call"));
-        Assert.Equal("SIP call failed.", a.Failure("call"));
 
         var b = await Peer.RegisteredAs("1302");
         await b.Engine.UnregisterAsync();
@@ -87,7 +88,6 @@ public sealed class ServerTests
         await c.Engine.ShutdownAsync();
         await a.Call("1302");
         Assert.Equal("Not Found", a.Failure("call"));
-        a.Next("call", "failed");
         await a.Call("1303");
         Assert.Equal("Not Found", a.Failure("call"));
     }
